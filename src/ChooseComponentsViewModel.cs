@@ -175,7 +175,7 @@ namespace Torlafen.Installer.Application.ViewModel
             }
 
             // Advances whether or not anything was chosen.
-            this.PageNavigator.NextPage();
+            this.PageNavigator.NextPage(false);
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace Torlafen.Installer.Application.ViewModel
         /// <param name="obj"></param>
         private void Return(object obj)
         {
-            this.PageNavigator.PreviousPage();
+            this.PageNavigator.PreviousPage(false);
         }
     }
 }

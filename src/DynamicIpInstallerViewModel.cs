@@ -24,8 +24,8 @@ namespace Torlafen.Installer.Application.ViewModel
             // A printer still on a fixed address opens on the page that offers to switch it before
             // installing.
             Page = (device.DhcpMode == DhcpModes.Dynamic)
-                 ? DynamicIpPages.InitialInstallWithDynamicIp
-                 : DynamicIpPages.InitialInstallWithStaticIp;
+                 ? DynamicIpPages.ReadyToInstall
+                 : DynamicIpPages.CurrentStatic;
 
             InstallDynamicIpPrinterCommand = new RelayCommand(_ => OnInstallerRequest(InstallerRequestOptions.StartInstall), _ => !HasErrors);
             // The switch to the static install is offered only while the printer is still on a

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Torlafen.Common.Interfaces;
 using Torlafen.Common.Logging;
 using Torlafen.Common.UI.WPF;
 using Torlafen.Common.UI.WPF.Command;

@@ -11,7 +11,7 @@ namespace Torlafen.Installer.Application.ViewModel
     {
         private string _errorMessage;
         private double _progressPercentage;
-        private ActionState _state = ActionState.Pending;
+        private ActionState _state = ActionState.Ready;
 
         public Operation(string title, int relativeLength)
         {

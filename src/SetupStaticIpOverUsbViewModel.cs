@@ -13,7 +13,6 @@ using Torlafen.Common.UI.WPF.Command;
 using Torlafen.Common.UI.WPF.Command.Generic;
 using Torlafen.Print;
 using Torlafen.Print.Connection;
-using Torlafen.Print.CustomOperations;
 using Torlafen.Print.Modules;
 
 namespace Torlafen.Installer.Application.ViewModel
@@ -368,7 +367,7 @@ namespace Torlafen.Installer.Application.ViewModel
         // existing, not on InstallPrinter returning.
         await Collection.RefreshTcpPrinter(ip);
         Page = NetworkPrinter.PrintQueue != null
-          ? StaticIpViaUSBPages.InstallComplete
+          ? StaticIpViaUSBPages.InstalledSuccessfully
           : StaticIpViaUSBPages.InstallFailed;
       }
       catch (Exception exc)

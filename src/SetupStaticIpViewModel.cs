@@ -160,7 +160,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 Progress<SetStaticIpStates> progressReporter = new Progress<SetStaticIpStates>();
                 progressReporter.ProgressChanged += (_, state) => SetStaticState = state;
                 bool success = await Device.SetPrinterToStaticIpAsync(ipAddress, subnetMask, gatewayIp, progressReporter, CancelSource.Token);
-                Page = success ? StaticInstallerPages.ReadyToInstall : StaticInstallerPages.SetStaticFailed;
+                Page = success ? StaticInstallerPages.ReadyToInstall : StaticInstallerPages.StaticSetFailed;
                 // Displayed values are refreshed from the device whether the attempt succeeded or
                 // failed.
                 IpAddress = Device.IpAddress;
