@@ -163,6 +163,15 @@ namespace Torlafen.Installer.Application.ViewModel
                 case SoftwareTitle.InkSystem: return false;
                 case SoftwareTitle.InkProfiles: return true;
                 case SoftwareTitle.LabelManager: return false;
+                case SoftwareTitle.PTCreate: return true;
+                case SoftwareTitle.ScpExam: return true;
+                case SoftwareTitle.Snap: return true;
+                case SoftwareTitle.FirmwareUpdater: return false;
+                case SoftwareTitle.FirmwareUpdaterPlus: return false;
+                case SoftwareTitle.FirmwareUpdaterUniversal: return false;
+                case SoftwareTitle.VendorPrintHub: return true;
+                case SoftwareTitle.VendorPrintHubPlus: return true;
+                case SoftwareTitle.PrintHub: return true;
                 default:throw new ArgumentOutOfRangeException(nameof(title), title, null);
             }
         }

@@ -162,7 +162,7 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             if (Model == PrinterModel.PT2)
             {
-                TryAddTitle(SoftwareTitle.PTCreateStandard);
+                TryAddTitle(SoftwareTitle.PTCreate);
             }
         }
 

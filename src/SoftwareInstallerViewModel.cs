@@ -222,9 +222,9 @@ namespace Torlafen.Installer.Application.ViewModel
         private SoftwareInstaller GetInstaller(SoftwareInformation info)
         {
             SoftwareInstaller installer;
-            // Core uses the PTCreate installer only when its info is a PTCreateInformation.
+            // PTCreate uses the PTCreate installer only when its info is a PTCreateInformation.
             // Otherwise it falls through to the MSI installer.
-            if (info.Title == SoftwareTitle.Core &&
+            if (info.Title == SoftwareTitle.PTCreate &&
                 info is PTCreateInformation ptInfo)
             {
                 installer = new PTCreateInstaller(ptInfo.Version, info.CurrentInstallation, "", Trace);
