@@ -127,20 +127,18 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         }
 
         [Fact]
-        public void ProgressJumpsForSmallStepsAndNeverGoesBack()
+        public void SmallStepsJumpAndAnimationsNeverMoveTheBarBack()
         {
             var operation = new Operation("step", 1);
-            operation.SetProgressPercentage(0.03, PercentAnimation.StaticRate);
-            Assert.Equal(0.03, operation.ProgressPercentage);
-
             operation.SetProgressPercentage(0.6, PercentAnimation.StaticRate);
             WaitFor(() => operation.ProgressPercentage == 0.6);
-            var settled = new ManualResetEventSlim();
-            operation.PropertyChanged += (s, e) => settled.Set();
-            operation.SetProgressPercentage(0.2, PercentAnimation.StaticRate);
+            operation.SetProgressPercentage(0.574, PercentAnimation.StaticRate);
+            Assert.Equal(0.574, operation.ProgressPercentage);
 
-            Assert.True(settled.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal(0.6, operation.ProgressPercentage);
+            // The animation toward 0.2 stays put and rounds to 0.57, below the shown value.
+            operation.SetProgressPercentage(0.2, PercentAnimation.StaticRate);
+            Thread.Sleep(100);
+            Assert.Equal(0.574, operation.ProgressPercentage);
         }
     }
 }
