@@ -63,7 +63,11 @@ namespace Torlafen.Installer.Application.ViewModel
         internal IPAddress SubnetMask { get; set; }
 
 
-        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged
+        {
+            add { ErrorProvider.ErrorsChanged += value; }
+            remove { ErrorProvider.ErrorsChanged -= value; }
+        }
 
         public IEnumerable GetErrors(string propertyName)
         {

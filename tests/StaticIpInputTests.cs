@@ -14,6 +14,8 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         public void SettingValidatesAndCoercesTheText(string text, string shown, params InputErrors[] errors)
         {
             var input = new StaticIpInput();
+            var changed = new System.Collections.Generic.List<string>();
+            input.ErrorsChanged += (_, e) => changed.Add(e.PropertyName);
 
             input.IpAddressSetting = text;
 
@@ -21,6 +23,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             var listed = input.GetErrors(nameof(StaticIpInput.IpAddressSetting))?.Cast<object>() ?? new object[0];
             Assert.Equal(string.Join(" ", errors), string.Join(" ", listed));
             Assert.Equal(errors.Any(), input.HasErrors);
+            Assert.Equal(errors.Any(), changed.Contains(nameof(StaticIpInput.IpAddressSetting)));
         }
 
         [Fact]
