@@ -18,8 +18,11 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
         public void Shutdown() => Shutdowns++;
 
+        /// <summary>The flag StartWizard hands the flow (false unless a test sets it).</summary>
+        protected bool ShowRegistrationPage { get; set; }
+
         protected ApplicationFlowViewModel StartWizard(Vendor oem, params PrinterModel[] models)
-            => new ApplicationFlowViewModel(new ViewModelFactory(Trace), false, new ManifestFileParser(), this, models,
+            => new ApplicationFlowViewModel(new ViewModelFactory(Trace), ShowRegistrationPage, new ManifestFileParser(), this, models,
                 VersionPriority.Release, oem, new NullWindowService(), Trace, CreateFileStore());
 
         /// <summary>Starts the wizard on one model and goes on to the Choose page once the manifest is loaded.</summary>
