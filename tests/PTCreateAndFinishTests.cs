@@ -64,8 +64,8 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             // Torlafen, no BarTender, no registration: the software page goes on to Finish, which has no Back.
             var flow = await OpenChoose(Vendor.Torlafen, PrinterModel.LX610);
             flow.NavigateToPage(InstallerPage.InstallSoftware);
-            await WaitFor(() => flow.CurrentPageEnum == InstallerPage.Finish);
-            var finish = flow.Finish;
+            await WaitFor(() => flow.CurrentPage is FinishViewModel);
+            var finish = (FinishViewModel)flow.CurrentPage;
             var printHub = Assert.Single(finish.InstalledSoftware);
             Assert.Equal(SoftwareTitle.PrintHub, ((SoftwareLauncher)printHub.Value).Title);
             Assert.False(finish.PreviousPageCommand.CanExecute(null));
