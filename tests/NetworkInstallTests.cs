@@ -23,11 +23,11 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
             var page = await OpenNetworkPage(1);
             var installer = ConfirmMode<HostNameInstallerViewModel>(page, NetworkInstallModes.HostName);
-            await Until(() => installer.HostNamePage == HostNamePages.Ready);
+            await WaitFor(() => installer.HostNamePage == HostNamePages.Ready);
             Assert.True(installer.InstallHostNamePrinterCommand.CanExecute(null));
 
             installer.InstallHostNamePrinterCommand.Execute(null);
-            await Until(() => page.NetworkDeviceInstaller.Page == expected);
+            await WaitFor(() => page.NetworkDeviceInstaller.Page == expected);
             page.NetworkDeviceInstaller.ReturnToDeviceSelectionCommand.Execute(null);
             Assert.Equal(staged, page.ContinueCommand.CanExecute(null));
             if (staged)
@@ -57,7 +57,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.False(installer.SwitchToStaticInstallCommand.CanExecute(null));
 
             installer.InstallDynamicIpPrinterCommand.Execute(null);
-            await Until(() => page.NetworkDeviceInstaller.Page == NetworkInstallerPages.InstalledSuccessfully);
+            await WaitFor(() => page.NetworkDeviceInstaller.Page == NetworkInstallerPages.InstalledSuccessfully);
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_TCPIPPrinterPort", "127.0.0.20")["HostAddress"]);
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_Printer", QueueName)["PortName"]);
         }
@@ -77,7 +77,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             installer.StaticIpSettings.IpAddressSetting = "127.0.0.30";
             Assert.False(await setStatic.ExecuteAsync(null));
             Assert.Equal(StaticInstallerPages.StaticSetFailed, installer.Page);
-            await Until(() => installer.SetStaticState == SetStaticIpStates.IpNotAvailable);
+            await WaitFor(() => installer.SetStaticState == SetStaticIpStates.IpNotAvailable);
             Assert.True((bool)LanPrinter()["dhcp"]);
 
             installer.StaticIpSettings.IpAddressSetting = "127.0.0.20";
@@ -89,7 +89,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal("127.0.0.18", installer.GatewayIP.ToString());
 
             installer.InstallPrinterCommand.Execute(null);
-            await Until(() => page.NetworkDeviceInstaller.Page == NetworkInstallerPages.InstalledSuccessfully);
+            await WaitFor(() => page.NetworkDeviceInstaller.Page == NetworkInstallerPages.InstalledSuccessfully);
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_Printer", QueueName)["PortName"]);
         }
 

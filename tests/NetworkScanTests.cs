@@ -30,7 +30,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
             page.IpRangeString = "127.0.0";
             page.RescanCommand.Execute(null);
-            await Until(() => !page.IsScanning && page.ScanningStage == NetworkScanStages.IpSweep);
+            await WaitFor(() => !page.IsScanning && page.ScanningStage == NetworkScanStages.IpSweep);
             Assert.Equal(0, page.ScanningReturnedIps);
             Assert.False(page.FoundPrinters);
             Assert.True(page.RescanCommand.CanExecute(null));

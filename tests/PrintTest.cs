@@ -88,7 +88,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             var flow = CreateFlow();
             flow.NavigateToPage(InstallerPage.NetworkPrinterInstallation);
             var page = flow.NetworkPrinterInstallation;
-            await Until(() => !page.IsScanning && page.ScanningStage == NetworkScanStages.RefreshPrinters);
+            await WaitFor(() => !page.IsScanning && page.ScanningStage == NetworkScanStages.RefreshPrinters);
             Assert.Equal(devices, page.DiscoveredDevices.Count);
             return page;
         }
@@ -101,16 +101,6 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             page.NetworkDeviceInstaller.NetworkInstallMode = mode;
             page.NetworkDeviceInstaller.ConfirmInstallModeCommand.Execute(null);
             return (T)page.NetworkDeviceInstaller.Installer;
-        }
-
-        protected static async Task Until(Func<bool> condition, int seconds = 10)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "Timed out waiting.");
-                await Task.Delay(50);
-            }
         }
     }
 }

@@ -33,19 +33,19 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.True(polling());
 
             flow.NavigateToPage(InstallerPage.SyranexWorkstationInstall);
-            await Until(() => !polling());
+            await WaitFor(() => !polling());
 
             WriteSmallLan(Printer("01234567AB", usb: true, network: false));
             flow.NavigateToPage(InstallerPage.Register);
             Assert.Same(page, flow.CurrentPage);
             Assert.True(polling());
-            await Until(() => !polling());
+            await WaitFor(() => !polling());
             Assert.Null(page.SerialNumber);
             Assert.False(page.CopySerialNumberCommand.CanExecute(null));
 
             WriteSmallLan(Printer(usb: true, network: false));
             flow.NavigateToPage(InstallerPage.Register);
-            await Until(() => !polling());
+            await WaitFor(() => !polling());
             Assert.Equal("0123456789", page.SerialNumber);
             // Copy (clipboard) and the web page (shell) are followed through the code, not run.
             Assert.True(page.CopySerialNumberCommand.CanExecute(null));
@@ -93,7 +93,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             var form = register.TorlafenRegistrationBuilder;
             Assert.Equal("Label printers", form.ProductFamily_Selected.ProductFamilyName);
             Assert.Equal("LX_Printer", form.Printer_Selected);
-            await Until(() => form.SerialNumber.Value == "0123456789");
+            await WaitFor(() => form.SerialNumber.Value == "0123456789");
             Assert.False(form.IsPollingForSerialNumber);
             foreach (var field in new[] { form.Name_First, form.Name_Last, form.Address_Line1, form.Address_DistrictCity, form.Address_StateProvince, form.Address_PostalCode, form.Address_Country })
             {
@@ -133,7 +133,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             register.GoToOptionalCommand.Execute(null);
             register.SkipRegistrationCommand.Execute(null);
             Assert.Equal(1, _nextPages);
-            await Until(() => !form.IsPollingForSerialNumber);
+            await WaitFor(() => !form.IsPollingForSerialNumber);
             Assert.Null(form.SerialNumber.Value);
         }
 
@@ -166,7 +166,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         /// <summary>In the dialog: once the page's poll has ended, refresh from the printer as the button does.</summary>
         private static ActionState Refresh(SerialNumberEntryViewModel entry, Func<bool> polling)
         {
-            Until(() => !polling()).GetAwaiter().GetResult();
+            WaitFor(() => !polling()).GetAwaiter().GetResult();
             ((AsyncCommand<object, bool>)entry.RefreshFromPrinterCommand).ExecuteAsync(null).GetAwaiter().GetResult();
             return entry.RefreshSerialNumberState;
         }

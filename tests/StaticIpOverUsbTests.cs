@@ -16,12 +16,12 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
             page.InstallStaticViaUsbCommand.Execute(null);
             var usb = page.StaticViaUsb;
-            await Until(() => usb.InstalledPrinters.Count == 1 && usb.InstallStatus == UsbPrinterInstallsStatus.AnyOnline);
+            await WaitFor(() => usb.InstalledPrinters.Count == 1 && usb.InstallStatus == UsbPrinterInstallsStatus.AnyOnline);
             Assert.Equal("0123456789", usb.InstalledPrinters[0].RecentSerial);
             Assert.Equal(DriverName, usb.InstalledPrinters[0].UsbQueueName);
 
             usb.InstallDeviceCommand.Execute(usb.InstalledPrinters[0]);
-            await Until(() => usb.InstallingPrinter != null);
+            await WaitFor(() => usb.InstallingPrinter != null);
             var setup = usb.InstallingPrinter;
             Assert.Equal(StaticIpViaUSBPages.CurrentDynamic, setup.Page);
             Assert.Equal("127.0.0.20", setup.StaticIpSettings.IpAddressSetting);

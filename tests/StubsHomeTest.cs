@@ -5,9 +5,11 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using System.IO;
     using System.IO.Compression;
     using System.Text;
+    using System.Threading.Tasks;
     using Newtonsoft.Json;
     using Torlafen.Common.Logging;
     using Torlafen.WEB;
+    using Xunit;
 
     /// <summary>
     /// Base of the tests that run on the stand-ins: a fresh TORLAFEN_STUBS_HOME for each test, with
@@ -47,6 +49,18 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
                 using var writer = new StreamWriter(zip.CreateEntry(entriesAndTexts[i]).Open(), new UTF8Encoding(false));
                 writer.Write(entriesAndTexts[i + 1]);
             }
+        }
+
+        /// <summary>The wizard and the printers work in the background: poll, 15 s at most.</summary>
+        protected static async Task WaitFor(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(15);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                await Task.Delay(20);
+            }
+
+            Assert.True(condition());
         }
 
         public void Dispose()

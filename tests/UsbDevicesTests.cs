@@ -14,7 +14,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
             flow.NavigateToPage(InstallerPage.UsbPrinterInstallation);
             var page = flow.UsbPrinterInstallation;
-            await Until(() => page.InstalledPrinters.Count == 1);
+            await WaitFor(() => page.InstalledPrinters.Count == 1);
 
             Assert.Equal(UsbPrinterInstallsStatus.AllOffline, page.InstallStatus);
             Assert.Equal(DriverName, page.InstalledPrinters[0].QueueName);
@@ -28,7 +28,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal(InstallerPage.SelectConnectionType, flow.CurrentPageEnum);
             WriteSmallLan(Printer(usb: true, network: false), Printer("5555555555", usb: true, model: "LX610"));
             flow.NavigateToPage(InstallerPage.UsbPrinterInstallation);
-            await Until(() => page.InstallStatus == UsbPrinterInstallsStatus.AnyOnline);
+            await WaitFor(() => page.InstallStatus == UsbPrinterInstallsStatus.AnyOnline);
             Assert.True(page.InstalledPrinters[0].IsOnline);
 
             page.FinishUsbInstallCommand.Execute(null);

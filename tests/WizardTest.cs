@@ -36,18 +36,6 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             return flow;
         }
 
-        /// <summary>The wizard works in the background: poll, 15 s at most.</summary>
-        protected static async Task WaitFor(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(15);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(20);
-            }
-
-            Assert.True(condition());
-        }
-
         /// <summary>Writes the store's manifest.json: driver entries, then software entries.</summary>
         protected void WriteManifest(object[] drivers, params object[] software) => WriteStoreJson("manifest.json", new { drivers, software });
 
