@@ -36,7 +36,7 @@ namespace Torlafen.Common.UI.WPF.Command
     }
 
     /// <summary>Implemented by the command types of this library.</summary>
-    public interface IRaiseCanExecuteChanged
+    internal interface IRaiseCanExecuteChanged
     {
         void RaiseCanExecuteChanged();
     }
