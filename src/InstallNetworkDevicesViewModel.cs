@@ -271,13 +271,18 @@ namespace Torlafen.Installer.Application.ViewModel
 				// start up an async task for the printer refresh
 				var refreshTask = Printers.RefreshTcpIpPrintersAsync();
 
-				// set up callbacks for when the ping sweep reports progress
+				// set up callbacks for when the ping sweep reports progress. The reports run on pool
+				// threads at once, so the counts are raised under one lock and none is lost.
+				var countLock = new object();
 				var returnProgress = new Progress<PingSweepProgressArgs>(
 					args =>
 					{
-						if (args.IsOnline)
-							ScanningOnlineIps++; // if we got an online ip, count it
-						ScanningReturnedIps++; // always count total ips
+						lock (countLock)
+						{
+							if (args.IsOnline)
+								ScanningOnlineIps++; // if we got an online ip, count it
+							ScanningReturnedIps++; // always count total ips
+						}
 					}
 				);
 
@@ -320,7 +325,8 @@ namespace Torlafen.Installer.Application.ViewModel
 						{
 							var discoveredPrinter = await DiscoveredNetworkDeviceViewModel.BuildFromPrinterAsync(p, Printers, Trace);
 							Trace.Info($"Adding discovered device. [Printer: {p}]");
-							ScanningPrintersFound++;
+							lock (countLock)
+								ScanningPrintersFound++;
 							return discoveredPrinter;
 						}
 						catch (Exception exception)
