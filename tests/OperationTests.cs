@@ -2,22 +2,13 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 {
     using System;
     using System.Threading;
+    using System.Threading.Tasks;
     using Torlafen.WEB;
     using Xunit;
+    using static StubsHomeTest;
 
     public class OperationTests
     {
-        /// <summary>Progress moves on timer threads: poll for it, 10 s at most.</summary>
-        private static void WaitFor(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                Thread.Sleep(5);
-            }
-            Assert.True(condition());
-        }
-
         private static Operation Reported(object e) => e switch
         {
             DownloadProgress.EventType d => Report(new DownloadOperation(1), new DownloadProgress(d)),
@@ -61,7 +52,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         }
 
         [Fact]
-        public void HostWeighsProgressAndFollowsTheLastStartedOperation()
+        public async Task HostWeighsProgressAndFollowsTheLastStartedOperation()
         {
             var download = new DownloadOperation(1);
             var extract = new ExtractOperation(3);
@@ -73,20 +64,20 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Same(download, host.ActiveOperation);
             download.Report(new DownloadProgress(DownloadProgress.EventType.Downloading, 50, 200));
             Assert.Equal((50L, 200L), (download.BytesDownloaded, download.TotalBytes));
-            WaitFor(() => download.ProgressPercentage == 0.25);
+            await WaitFor(() => download.ProgressPercentage == 0.25);
             download.Report(new DownloadProgress(DownloadProgress.EventType.Downloading, 200, 200));
             download.Report(new DownloadProgress(DownloadProgress.EventType.Completed));
-            WaitFor(() => download.ProgressPercentage == 1.0);
+            await WaitFor(() => download.ProgressPercentage == 1.0);
             Assert.Same(download, host.ActiveOperation);
 
             extract.Report(new ExtractProgress(ExtractProgressEvents.Preparing, packageTotalBytes: 360));
             Assert.Same(extract, host.ActiveOperation);
             extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "a", 30));
             extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "b", 60));
-            WaitFor(() => extract.ProgressPercentage == 0.25);
+            await WaitFor(() => extract.ProgressPercentage == 0.25);
             extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "a", 120));
             Assert.Equal(180, extract.BytesTransferred);
-            WaitFor(() => extract.ProgressPercentage == 0.5);
+            await WaitFor(() => extract.ProgressPercentage == 0.5);
 
             Assert.Equal((1.0 + 3 * 0.5) / 4, host.TotalProgress, 6);
             Assert.True(totalChanges >= 4);
@@ -109,29 +100,29 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         }
 
         [Fact]
-        public void InstallsEaseTowardTheirPointsAndFinishQuickly()
+        public async Task InstallsEaseTowardTheirPointsAndFinishQuickly()
         {
             var driver = new InstallDriverOperation(PrinterModel.LX610, 1);
             driver.Report(new InstallDriverProgress(InstallDriverEvent.InstallingDriver));
-            WaitFor(() => driver.ProgressPercentage >= 0.02);
+            await WaitFor(() => driver.ProgressPercentage >= 0.02);
             Assert.True(driver.ProgressPercentage < 0.7);
 
             driver.Report(new InstallDriverProgress(InstallDriverEvent.Succeeded, new Version(1, 2)));
             Assert.Equal(new Version(1, 2), driver.InstalledVersion);
-            WaitFor(() => driver.ProgressPercentage == 1.0);
+            await WaitFor(() => driver.ProgressPercentage == 1.0);
 
             var software = new InstallSoftwareOperation(SoftwareTitle.PTCreate, 1);
             software.Report(new InstallSoftwareProgress(InstallSoftwareEvent.Skipped, new Version(2, 0), new Version(1, 0)));
             Assert.Equal((new Version(2, 0), new Version(1, 0)), (software.InstalledVersion, software.TargetVersion));
-            WaitFor(() => software.ProgressPercentage == 1.0);
+            await WaitFor(() => software.ProgressPercentage == 1.0);
         }
 
         [Fact]
-        public void SmallStepsJumpAndAnimationsNeverMoveTheBarBack()
+        public async Task SmallStepsJumpAndAnimationsNeverMoveTheBarBack()
         {
             var operation = new Operation("step", 1);
             operation.SetProgressPercentage(0.6, PercentAnimation.StaticRate);
-            WaitFor(() => operation.ProgressPercentage == 0.6);
+            await WaitFor(() => operation.ProgressPercentage == 0.6);
             operation.SetProgressPercentage(0.574, PercentAnimation.StaticRate);
             Assert.Equal(0.574, operation.ProgressPercentage);
 

@@ -51,8 +51,8 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             }
         }
 
-        /// <summary>The wizard and the printers work in the background: poll, 15 s at most.</summary>
-        protected static async Task WaitFor(Func<bool> condition)
+        /// <summary>The wizard, the printers and operation progress work in the background: poll, 15 s at most.</summary>
+        internal static async Task WaitFor(Func<bool> condition)
         {
             var end = DateTime.UtcNow.AddSeconds(15);
             while (!condition() && DateTime.UtcNow < end)
