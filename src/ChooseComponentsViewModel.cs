@@ -184,7 +184,7 @@ namespace Torlafen.Installer.Application.ViewModel
         /// <param name="obj"></param>
         private void Return(object obj)
         {
-            this.PageNavigator.PreviousPage(false);
+            this.PageNavigator.PreviousPage(true);
         }
     }
 }

@@ -31,21 +31,21 @@ namespace Torlafen.Installer.Application.ViewModel
             // added to its switch, or this constructor fails.
             var installed = Info.SoftwareComponents.Where(c => c.GetInstalledVersion() != null && ShouldLaunch(c.Title))
                 .Select(c => new SoftwareLauncher(c, Trace))
+                .Select(l => new ShouldDecorator<ILaunch>(l))
                 .Select(l =>
                 {
                     // Handlers are attached once, because ToList materialises the sequence.
-                    // Without ToList, every enumeration would create fresh launchers with no
+                    // Without ToList, every enumeration would create fresh decorators with no
                     // state.
                     l.PropertyChanged += (s, a) =>
                     {
-                        // A change on a launcher re-evaluates WillLaunch and the enabled state of
+                        // A tick changed on a row re-evaluates WillLaunch and the enabled state of
                         // the launch command.
                         OnPropertyChanged(nameof(WillLaunch));
                         LaunchAndCloseCommand.RaiseCanExecuteChanged();
                     };
                     return l;
                 })
-                .Select(l => new ShouldDecorator<ILaunch>(l))
                 .ToList();
             InstalledSoftware = installed;
 

@@ -214,9 +214,9 @@ namespace Torlafen.Installer.Application.ViewModel
             {
                 // Cancel and Retry are re-queried after every outcome, including a cancel or an
                 // exception.
+                Installing = false;
                 RetryCommand.RaiseCanExecuteChanged();
                 CancelCommand.RaiseCanExecuteChanged();
-                Installing = false;
             }
         }
 

@@ -48,10 +48,9 @@ namespace Torlafen.Installer.Application.ViewModel
         public event EventHandler<FilePackage> DownloadComplete;
 
         /// <summary>
-        /// Created once and never replaced. After a cancel, its token stays cancelled for every
-        /// later retry.
+        /// Renewed at the start of every retry, so a cancel stops only the running retry.
         /// </summary>
-        private CancellationTokenSource CancelSource { get; } = new CancellationTokenSource();
+        private CancellationTokenSource CancelSource { get; set; } = new CancellationTokenSource();
         /// <summary>
         /// Gets the vendor branding to present to the user.
         /// </summary>
@@ -140,6 +139,7 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             Trace.Info($"Retrying file operation. [InitialLocation: {RetryFileObject.InitialUri}]");
             this.RetryState = ActionState.InProgress;
+            this.CancelSource = new CancellationTokenSource();
             try
             {
                 // Null operations mean no progress is reported during the retry.

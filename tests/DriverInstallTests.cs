@@ -53,8 +53,12 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Same(install, flow.CurrentPage);
 
             // The retry finds the package downloaded and extracted in the cache: only the install runs again.
+            // A bound button re-reads CanExecute when told: after the failure, Retry is on and Cancel off.
+            var enabled = (Retry: false, Cancel: true);
+            install.RetryCommand.CanExecuteChanged += (s, a) => enabled = (install.RetryCommand.CanExecute(null), install.CancelCommand.CanExecute(null));
             Assert.False(await ((AsyncCommand<object, bool>)install.RetryCommand).ExecuteAsync(null));
             Assert.IsType<InstallDriverOperation>(Assert.Single(install.DriverInstaller.Operations));
+            Assert.Equal((true, false), enabled);
         }
     }
 }

@@ -69,9 +69,12 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             var printHub = Assert.Single(finish.InstalledSoftware);
             Assert.Equal(SoftwareTitle.PrintHub, ((SoftwareLauncher)printHub.Value).Title);
             Assert.False(finish.PreviousPageCommand.CanExecute(null));
+            bool? launchEnabled = null;
+            finish.LaunchAndCloseCommand.CanExecuteChanged += (s, a) => launchEnabled = finish.LaunchAndCloseCommand.CanExecute(null);
             printHub.Should = false;
-            Assert.False(finish.LaunchAndCloseCommand.CanExecute(null));
+            Assert.False(launchEnabled);
             printHub.Should = true;
+            Assert.True(launchEnabled);
 
             finish.LaunchAndCloseCommand.Execute(null);
             Assert.Equal(1, Shutdowns);

@@ -34,7 +34,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             var offline = StartWizard(Vendor.Syranex, PrinterModel.LX610);
             await WaitFor(() => offline.ManifestError == FileOperationError.FileNotFound);
             Assert.Equal(InstallerPage.MissingConnection, offline.PeekNextPage);
-            WriteManifest(new[] { Driver(PrinterModel.LX610, "1.0.0.0") });
+            WriteManifest(new[] { Driver(PrinterModel.LX610, "1.0.0.0"), Driver(PrinterModel.LX910, "1.0.0.0") });
 
             var flow = StartWizard(Vendor.Torlafen, PrinterModel.LX610, PrinterModel.LX910);
             var select = (SelectPrinterViewModel)flow.CurrentPage;
@@ -54,6 +54,20 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             one.ConfirmSelectionCommand.Execute(null);
             Assert.IsType<ChooseComponentsViewModel>(syranex.CurrentPage);
             Assert.Equal(InstallerPage.Select, syranex.PeekPreviousPage);
+
+            // Choose's Back lands on Select: another model there gets a Choose page of its own.
+            var two = StartWizard(Vendor.Syranex, PrinterModel.LX910, PrinterModel.LX610);
+            await WaitFor(() => two.Manifest != null);
+            ((SelectPrinterViewModel)two.CurrentPage).SelectFromModel(PrinterModel.LX910);
+            ((SelectPrinterViewModel)two.CurrentPage).ConfirmSelectionCommand.Execute(null);
+            ((ChooseComponentsViewModel)two.CurrentPage).ReturnCommand.Execute(null);
+            var again = (SelectPrinterViewModel)two.CurrentPage;
+            Assert.Equal(PrinterModel.LX910, again.SelectedPrinter);
+            again.SelectFromModel(PrinterModel.LX610);
+            again.ConfirmSelectionCommand.Execute(null);
+            var choose = (ChooseComponentsViewModel)two.CurrentPage;
+            Assert.Equal(PrinterModel.LX610, choose.InstallationInfo.Model);
+            Assert.Contains(choose.RequiredComponents.Concat(choose.OptionalComponents), c => Equals(c.ComponentNameEnum, PrinterModel.LX610));
         }
 
         [Fact]

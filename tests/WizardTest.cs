@@ -6,6 +6,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using System.Threading.Tasks;
     using Newtonsoft.Json;
     using Torlafen.Installer.Manifest;
+    using Torlafen.WEB;
     using Xunit;
 
     /// <summary>
@@ -21,9 +22,12 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         /// <summary>The flag StartWizard hands the flow (false unless a test sets it).</summary>
         protected bool ShowRegistrationPage { get; set; }
 
+        /// <summary>The store StartWizard hands the flow (the stand-in's own unless a test sets another).</summary>
+        protected IFileStore Store { get; set; }
+
         protected ApplicationFlowViewModel StartWizard(Vendor oem, params PrinterModel[] models)
             => new ApplicationFlowViewModel(new ViewModelFactory(Trace), ShowRegistrationPage, new ManifestFileParser(), this, models,
-                VersionPriority.Release, oem, new NullWindowService(), Trace, CreateFileStore());
+                VersionPriority.Release, oem, new NullWindowService(), Trace, Store ?? CreateFileStore());
 
         /// <summary>Starts the wizard on one model and goes on to the Choose page once the manifest is loaded.</summary>
         protected async Task<ApplicationFlowViewModel> OpenChoose(Vendor oem, PrinterModel model)
