@@ -76,7 +76,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
         /// <summary>
         /// Takes effect from the next scheduled tick, because the pending delay was computed with
-        /// the old values.
+        /// the old values. An animation that has already stopped below the new value starts again.
         /// </summary>
         public void UpdateToValue(double newToValue, RateCalculationDelegate newRateCalculation)
         {
@@ -90,6 +90,12 @@ namespace Torlafen.Installer.Application.ViewModel
                 if (RateCalculation != newRateCalculation)
                 {
                     RateCalculation = newRateCalculation;
+                }
+
+                // A retarget that waited for the last tick finds the animation stopped: restart it.
+                if (!this.IsAnimating && this.CurrentPercent < this.To)
+                {
+                    QueueProgressTick(this.CurrentPercent, start: true);
                 }
             }
         }

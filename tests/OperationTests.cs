@@ -72,12 +72,21 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
             extract.Report(new ExtractProgress(ExtractProgressEvents.Preparing, packageTotalBytes: 360));
             Assert.Same(extract, host.ActiveOperation);
+            // The next report comes while the tick that reaches 0.25 still holds the animation.
+            bool reported = false;
+            extract.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Operation.ProgressPercentage) && extract.ProgressPercentage == 0.25 && !reported)
+                {
+                    reported = true;
+                    Task.Run(() => extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "a", 120)));
+                    Thread.Sleep(200);
+                }
+            };
             extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "a", 30));
             extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "b", 60));
-            await WaitFor(() => extract.ProgressPercentage == 0.25);
-            extract.Report(new ExtractProgress(ExtractProgressEvents.Extracting, "a", 120));
-            Assert.Equal(180, extract.BytesTransferred);
             await WaitFor(() => extract.ProgressPercentage == 0.5);
+            Assert.Equal(180, extract.BytesTransferred);
 
             Assert.Equal((1.0 + 3 * 0.5) / 4, host.TotalProgress, 6);
             Assert.True(totalChanges >= 4);
