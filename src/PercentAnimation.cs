@@ -95,7 +95,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 // A retarget that waited for the last tick finds the animation stopped: restart it.
                 if (!this.IsAnimating && this.CurrentPercent < this.To)
                 {
-                    QueueProgressTick(this.CurrentPercent, start: true);
+                    StartAnimation();
                 }
             }
         }
