@@ -319,6 +319,8 @@ namespace Torlafen.Installer.Application.ViewModel
                     case InstallerPage.SelectConnectionType:
                         return null; //No going back
                     case InstallerPage.UsbPrinterInstallation:
+                        // Printers without Ethernet never saw the connection type choice.
+                        return SelectedPrinterInstallation.HasEthernet ? InstallerPage.SelectConnectionType : (InstallerPage?)null;
                     case InstallerPage.NetworkPrinterInstallation:
                         return InstallerPage.SelectConnectionType;
                     case InstallerPage.InstallSoftware:

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 
@@ -61,8 +62,15 @@ namespace Torlafen.Installer.Application.ViewModel
         public void CopyCouponCode()
         {
             // Clipboard.SetText needs an STA thread such as the WPF UI thread. It throws if
-            // another process is holding the clipboard.
-            Clipboard.SetText("BARTENDER_COUPON_CODE_PLACEHOLDER");
+            // another process is holding the clipboard; that is logged and the copy is dropped.
+            try
+            {
+                Clipboard.SetText("BARTENDER_COUPON_CODE_PLACEHOLDER");
+            }
+            catch (ExternalException e)
+            {
+                Trace.Warning(e.Handled("Could not copy the coupon code to the clipboard."));
+            }
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
             if (action.Success)
             {
-                Printer = action.ResultPrinter;
+                ReplacePrinter(action.ResultPrinter);
                 await RefreshValuesAsync();
 
                 return true;
@@ -300,6 +300,19 @@ namespace Torlafen.Installer.Application.ViewModel
         }
 
         /// <summary>
+        /// Moves the status and queue handlers from the old printer object to the new one.
+        /// </summary>
+        private void ReplacePrinter(IHaveNetworkConnection printer)
+        {
+            Printer.StatusChanged -= Printer_StatusChanged;
+            Printer.PrintQueueUpdated -= Printer_PrintQueueUpdated;
+            Printer = printer;
+            CanSendCommands = Printer.CanSendCommands;
+            Printer.StatusChanged += Printer_StatusChanged;
+            Printer.PrintQueueUpdated += Printer_PrintQueueUpdated;
+        }
+
+        /// <summary>
         /// The ping sweep runs first so that devices in the range are reachable before the TCP
         /// printer list is rebuilt. The sweep has no progress sink and cannot be cancelled. The
         /// first physical match wins. On no match Printer is left as it was and false is returned.
@@ -321,7 +334,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 if (await Printer.PhysicalPrinterEquals(printerAPI))
                 {
                     Trace.Info($"Found match for printer. [Printer: {Printer}] [Compare: {printerAPI}]");
-                    Printer = printerAPI as IHaveNetworkConnection;
+                    ReplacePrinter(printerAPI as IHaveNetworkConnection);
                     await RefreshValuesAsync();
 
                     return true;

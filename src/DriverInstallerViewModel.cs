@@ -153,7 +153,7 @@ namespace Torlafen.Installer.Application.ViewModel
             // Download the driver file package
             var updateObject = FileStore.GetDriverUpdateObject(Info.Model, driverVersion);
             // Must run before the receive call, because it assigns the Download and Extract
-            // operations passed into it. An operation that is not required is never assigned here.
+            // operations passed into it. An operation that is not required is null.
             CreateOperationsProgressObjects(updateObject);
 
             // Manage the threaded download/extraction/save operations to local directory
@@ -207,6 +207,8 @@ namespace Torlafen.Installer.Application.ViewModel
             // weights can stay relatively balanced along with a moderate installation time.
 
             var ops = new System.Collections.Generic.List<Operation>();
+            Download = null;
+            Extract = null;
 
             // The flags decide which progress operations exist. A cached, already extracted
             // package gets only the install operation.

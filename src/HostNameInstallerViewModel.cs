@@ -118,9 +118,8 @@ namespace Torlafen.Installer.Application.ViewModel
                 while (!IsHostNameDiscoverable)
                 {
                     cancel.ThrowIfCancellationRequested();
-                    // Cancellation seen here throws OperationCanceledException, which passes up to
-                    // TryConfigurePrinter. Cancellation during the delay throws
-                    // TaskCanceledException, which is handled below.
+                    // Cancellation seen here throws OperationCanceledException, and during the
+                    // delay TaskCanceledException; both are handled below.
                     await Task.Delay(500, cancel);
 
                     IsHostNameDiscoverable = await DeviceInstaller.DiscoverHostName(new DnsHostname(Device.BonjourName), Device.IpAddress);
@@ -141,6 +140,8 @@ namespace Torlafen.Installer.Application.ViewModel
 
                     if (!await Device.SetPrinterToDynamicIpAsync(progress))
                     {
+                        // The printer stays static, so the host name may not be used to install.
+                        IsHostNameDiscoverable = false;
                         HostNamePage = HostNamePages.FailedToSetDynamic;
                         return;
                     }
@@ -148,7 +149,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
                 HostNamePage = HostNamePages.Ready;
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 Trace.Warning($"Discovery and set Dynamic task cancelled. [Printer: {Device.Printer}]");
                 // A cancelled run is shown as the failed page.

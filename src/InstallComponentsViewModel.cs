@@ -319,11 +319,11 @@ namespace Torlafen.Installer.Application.ViewModel
         /// </summary>
         private bool HasSequenceFailed()
         {
-            // True means the driver sequence ran last. DriverInstaller is set in that case,
-            // because InstallDriver assigned it as the selected installer.
+            // True means the driver sequence ran last. DriverInstaller is null when no driver was
+            // selected, and then counts as verified.
             if (this.CurrentSequence)
             {
-               return !this.DriverInstaller.IsVerified;
+               return !this.DriverInstallSuccess;
             }
 
             return !this.SoftwareInstallSuccess;

@@ -245,8 +245,8 @@ namespace Torlafen.Installer.Application.ViewModel
 
 		/// <summary>
 		/// Runs off the UI thread through Task.Run. Returns true only on a full run. Any exception,
-		/// including a malformed range string, ends the scan, and the finally block still clears
-		/// the scanning state.
+		/// including a malformed range string, is logged and ends the scan, and the finally block
+		/// still clears the scanning state.
 		/// </summary>
 		private async Task<bool> ScanNetworkDevices()
 		{
@@ -351,6 +351,11 @@ namespace Torlafen.Installer.Application.ViewModel
 				});
 				await Task.Delay(500);
 				return true;
+			}
+			catch (Exception exception)
+			{
+				Trace.Warning(ExceptionMessage.Handled(exception, "Network scan failed"));
+				return false;
 			}
 			finally
 			{

@@ -65,7 +65,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 while (range.HasNext() && !token.IsCancellationRequested)
                 {
                     IPAddress address = range.GetNext();
-                    ++currentRunning;
+                    Interlocked.Increment(ref currentRunning);
 
                     // Waits in 100 ms steps until a running ping finishes and frees a slot.
                     while (maxConcurrent < currentRunning)
@@ -90,7 +90,7 @@ namespace Torlafen.Installer.Application.ViewModel
                         }
                         finally
                         {
-                            --currentRunning;
+                            Interlocked.Decrement(ref currentRunning);
                         }
                         progress.Report(new PingSweepProgressArgs(address, success));
                     }));

@@ -84,6 +84,7 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             else
             {
+                this.CurrentPercentAnimation?.Dispose();
                 this.CurrentPercentAnimation = new PercentAnimation(ProgressPercentage, value, rateCalculation);
                 this.CurrentPercentAnimation.Progress += (s, newValue) =>
                     {

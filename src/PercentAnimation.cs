@@ -109,6 +109,12 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             lock (TimerLock)
             {
+                // A tick that waited for the lock while the animation was stopped does nothing.
+                if (!this.IsAnimating)
+                {
+                    return;
+                }
+
                 // Takes a full step while it fits, otherwise lands exactly on To. A value already
                 // past To is left unchanged.
                 if (this.CurrentPercent <= this.To - this.NextStepSizeDue)

@@ -35,17 +35,22 @@ namespace Torlafen.Installer.Application.ViewModel
         private bool Disposed { get; set; }
         private Action ElapsedAction { get; }
         private Func<Task> ElapsedActionAsync { get; }
+        private object TimerLock { get; } = new object();
 
 
         public void Dispose()
         {
-            if (!Disposed)
+            lock (TimerLock)
             {
-                Disposed = true;
-                // The wait handle is signalled once all queued callbacks have completed.
-                // WaitForDisposal waits on it.
-                BackingTimer.Dispose(DisposalWaitHandle);
-                BackingTimer = null;
+                if (!Disposed)
+                {
+                    Disposed = true;
+                    IsPolling = false;
+                    // The wait handle is signalled once all queued callbacks have completed.
+                    // WaitForDisposal waits on it.
+                    BackingTimer.Dispose(DisposalWaitHandle);
+                    BackingTimer = null;
+                }
             }
         }
 
@@ -63,12 +68,15 @@ namespace Torlafen.Installer.Application.ViewModel
 
         public void Stop()
         {
-            if (!Disposed)
+            lock (TimerLock)
             {
-                // A callback already running still sees IsPolling until it is cleared below. It
-                // may re-arm once, which is ignored after this Change.
-                BackingTimer?.Change(Timeout.Infinite, Timeout.Infinite);
-                IsPolling = false;
+                if (!Disposed)
+                {
+                    // Under the lock a running callback re-arms either before this Change, which
+                    // cancels it, or after IsPolling is cleared, when it does not re-arm.
+                    BackingTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                    IsPolling = false;
+                }
             }
         }
 
@@ -93,12 +101,19 @@ namespace Torlafen.Installer.Application.ViewModel
             {
                 ElapsedAction();
             }
+            catch (Exception)
+            {
+                // A failing action must not end the process; the next tick tries again.
+            }
             finally
             {
                 // Re-arms only while polling. This runs even when the action throws.
-                if (IsPolling)
+                lock (TimerLock)
                 {
-                    BackingTimer?.Change(Interval, Timeout.Infinite);
+                    if (IsPolling)
+                    {
+                        BackingTimer?.Change(Interval, Timeout.Infinite);
+                    }
                 }
             }
         }
@@ -111,11 +126,18 @@ namespace Torlafen.Installer.Application.ViewModel
                 // Re-arming waits for the awaited task, so slow async work stretches the period.
                 await ElapsedActionAsync();
             }
+            catch (Exception)
+            {
+                // A faulted task must not end the process; the next tick tries again.
+            }
             finally
             {
-                if (IsPolling)
+                lock (TimerLock)
                 {
-                    BackingTimer?.Change(Interval, Timeout.Infinite);
+                    if (IsPolling)
+                    {
+                        BackingTimer?.Change(Interval, Timeout.Infinite);
+                    }
                 }
             }
         }

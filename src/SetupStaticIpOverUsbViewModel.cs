@@ -296,9 +296,9 @@ namespace Torlafen.Installer.Application.ViewModel
       var installer = new SetupStaticIpOverUsbViewModel(networkPrinter, collection, input, navigator, trace);
 
       // This must run before the reads below, because it sets RecentNetworkConfig and
-      // RecentDescription. If it returns false, both may still be null, and the lines below would
-      // then throw NullReferenceException.
-      await installer.RefreshUsbValues();
+      // RecentDescription. If it returns false, both may still be null, so the setup fails here.
+      if (!await installer.RefreshUsbValues())
+        throw new PrinterException("Printer values could not be read over USB");
 
       installer.MacAddress = networkPrinter.NetworkSettings.MacAddressValue;
       // A missing or broadcast address becomes an empty string, so the user has to type an

@@ -193,6 +193,8 @@ namespace Torlafen.Installer.Application.ViewModel
             // weights can stay relatively balanced along with a moderate installation time.
 
             var ops = new System.Collections.Generic.List<Operation>();
+            Download = null;
+            Extract = null;
 
             // With all three operations present, the relative weights are 20, 10 and 5.
             if (updateObject.FileOperationsRequired.HasFlag(FileOperationsRequired.Download))

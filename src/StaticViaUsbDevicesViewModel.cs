@@ -147,8 +147,13 @@ namespace Torlafen.Installer.Application.ViewModel
       DisplayPrinterStaticViaUsbViewModel display = a;
       
       // The collection is bound to the UI, so it is changed through the dispatcher. InstallStatus
-      // may be raised before the add has actually happened.
-      Interaction.Dispatch(() => { InstalledPrinters.Add(display); });
+      // may be raised before the add has actually happened. Two events that both awaited the read
+      // add the printer once.
+      Interaction.Dispatch(() =>
+      {
+        if (!InstalledPrinters.Any(p => p.Printer == printer))
+          InstalledPrinters.Add(display);
+      });
 
       OnPropertyChanged(nameof(InstallStatus));
     }
@@ -157,6 +162,10 @@ namespace Torlafen.Installer.Application.ViewModel
     {
       try
       {
+        // A printer removed from the collection is no longer maintained; its events are ignored.
+        if (!MaintainedList.Contains(printer))
+          return;
+
         // Membership in InstalledPrinters decides the action. An online printer not yet listed is
         // added, and a listed printer that went offline is removed. A status change that arrives
         // twice does nothing the second time.
@@ -187,8 +196,8 @@ namespace Torlafen.Installer.Application.ViewModel
         if (!(printer.Connection is UsbPrinterApi))
           return;
 
-        // The lambda is never unsubscribed. MaintainedList holds the printer, but it is not used
-        // to remove the handler.
+        // The lambda is never unsubscribed. Printer_StatusChanged ignores it once the printer has
+        // left MaintainedList.
         printer.Connection.OnlineStatusChanged += (s, a) => Printer_StatusChanged(printer, a);
         MaintainedList.Add(printer);
 
@@ -245,10 +254,17 @@ namespace Torlafen.Installer.Application.ViewModel
     private async void StartInstallDevice(DisplayPrinterStaticViaUsbViewModel display)
     {
       // Polling stops before the await, so a USB refresh cannot compete with the setup reading
-      // from the printer. If FromPrinterAsync throws, polling stays stopped and the async void
-      // method lets the exception escape.
+      // from the printer. If FromPrinterAsync throws, the error is logged and polling starts again.
       RefreshPolling.Stop();
-      InstallingPrinter = await SetupStaticIpOverUsbViewModel.FromPrinterAsync(display.Printer, Printers, Navigator, Trace);
+      try
+      {
+        InstallingPrinter = await SetupStaticIpOverUsbViewModel.FromPrinterAsync(display.Printer, Printers, Navigator, Trace);
+      }
+      catch (Exception exc)
+      {
+        Trace.Error(ExceptionMessage.Handled(exc, "Unexpected exception when setting up printer."));
+        RefreshPolling.Start();
+      }
     }
 
     #endregion

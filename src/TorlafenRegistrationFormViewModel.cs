@@ -208,7 +208,7 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             set
             {
-                this.RegistrationBuilder.ReceiveEmailsOptIn.Value = value.ToString();
+                this.RegistrationBuilder.ReceiveEmailsOptIn.Value = value?.ToString();
                 this.OnPropertyChanged(nameof(this.ReceiveEmailsOptIn));
             }
         }

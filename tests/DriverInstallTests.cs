@@ -60,5 +60,17 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.IsType<InstallDriverOperation>(Assert.Single(install.DriverInstaller.Operations));
             Assert.Equal((true, false), enabled);
         }
+
+        [Fact]
+        public async Task DriverPageWithoutTheDriverChosenOffersNoRetry()
+        {
+            WriteManifest(new[] { Driver(Model, "1.2.0.0") });
+            var flow = await OpenChoose(Vendor.Syranex, Model);
+            flow.SelectedPrinterInstallation.DriverComponent.ShouldInstall = false;
+
+            flow.NavigateToPage(InstallerPage.InstallDriver);
+            Assert.Null(flow.InstallComponents.DriverInstaller);
+            Assert.False(flow.InstallComponents.RetryCommand.CanExecute(null));
+        }
     }
 }

@@ -42,6 +42,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             timer.Start();
             Assert.True(restarted.Wait(TimeSpan.FromSeconds(10)));
             timer.Dispose();
+            Assert.False(timer.IsPolling);
             Assert.True(timer.WaitForDisposal());
             int afterDisposal = calls;
             timer.Start();

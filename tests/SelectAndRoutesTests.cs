@@ -136,6 +136,8 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             flow.NextPage(false);
             await WaitFor(() => flow.InstallComponents.RetryCommand.CanExecute(null));
             Routes(flow, InstallerPage.UsbPrinterInstallation, null);
+            flow.NextPage(false);
+            Routes(flow, InstallerPage.InstallSoftware, null);
             flow.NavigateToPage(InstallerPage.InstallSoftware);
             await WaitFor(() => flow.InstallComponents.RetryCommand.CanExecute(null));
             Routes(flow, InstallerPage.Register, null);

@@ -1,5 +1,7 @@
 namespace Torlafen.Installer.Application.ViewModel.Tests
 {
+    using System.Diagnostics;
+    using System.IO;
     using System.Threading.Tasks;
     using Torlafen.Common.UI.WPF.Command.Generic;
     using Xunit;
@@ -37,6 +39,29 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal(StaticIpViaUSBPages.InstalledSuccessfully, setup.Page);
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_Printer", setup.PrinterName)["PortName"]);
             Assert.Equal("Shipping", (string)LanPrinter()["description"]);
+        }
+
+        /// <summary>A printer busy when its setup reads it over USB: the setup fails with a printer error and the list polls again.</summary>
+        [Fact]
+        public async Task SetupOfABusyPrinterFailsAndTheListPollsAgain()
+        {
+            WriteSmallLan(Printer(usb: true));
+            StageDriver();
+            var page = await OpenNetworkPage(1);
+            page.InstallStaticViaUsbCommand.Execute(null);
+            var usb = page.StaticViaUsb;
+            await WaitFor(() => usb.InstalledPrinters.Count == 1);
+            var errors = new StringWriter();
+            Trace.TraceSource.Switch.Level = SourceLevels.Error;
+            Trace.TraceSource.Listeners.Add(new TextWriterTraceListener(errors));
+
+            WriteSmallLan(Printer(usb: true, busy: true));
+            usb.InstallDeviceCommand.Execute(usb.InstalledPrinters[0]);
+            WriteSmallLan(Printer(usb: true, busy: true), Printer("1111111111", "127.0.0.21", usb: true));
+
+            await WaitFor(() => usb.InstalledPrinters.Count == 2);
+            Assert.Null(usb.InstallingPrinter);
+            Assert.Contains("setting up printer. [PrinterException", errors.ToString());
         }
     }
 }
