@@ -666,7 +666,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 case Vendor.Syranex:
                     if (SyranexRegister == null || resetViewModel)
                     {
-                        Trace.Info($"Creating new Syranex Registration Page");
+                        Trace.Info("Creating new Syranex Registration Page");
                         SyranexRegister = new SyranexRegisterViewModel(SelectedPrinterInstallation, this, WindowService, Trace);
                     }
 

@@ -171,7 +171,7 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             else
             {
-                this.Trace.Info($"No components selected to install. Continue to next page.");
+                this.Trace.Info("No components selected to install. Continue to next page.");
             }
 
             // Advances whether or not anything was chosen.

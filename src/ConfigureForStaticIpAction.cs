@@ -58,7 +58,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
                 if (!setResult)
                 {
-                    trace.Info($"Failed to set network config to static IP");
+                    trace.Info("Failed to set network config to static IP");
 
                     progress?.Report(SetStaticIpStates.FailedToSetConfig);
                     return new ConfigureForStaticIpAction(false, printer, null);

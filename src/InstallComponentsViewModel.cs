@@ -285,7 +285,7 @@ namespace Torlafen.Installer.Application.ViewModel
             // An empty installer list counts as success and navigates straight on.
             if (allSuccess == true)
             {
-                Trace.Info($"Software install success. Navigate to next page automatically");
+                Trace.Info("Software install success. Navigate to next page automatically");
                 InstallationFinished();
                 return true;
             }

@@ -127,7 +127,7 @@ namespace Torlafen.Installer.Application.ViewModel
         /// </summary>
         private void CreatePrinter(IDriverInfo driverInfo, string printerName, string portNameOrAddress)
         {
-            Trace.Info($"Creating print queue for inputs.{$" [Driver: {driverInfo}]"} [Name: {printerName}] [Port: {portNameOrAddress}]");
+            Trace.Info($"Creating print queue for inputs. [Driver: {driverInfo}] [Name: {printerName}] [Port: {portNameOrAddress}]");
             using var printer = new WindowsPrinter(Trace)
             {
                 DriverName = driverInfo.DriverName,

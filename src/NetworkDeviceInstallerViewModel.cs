@@ -184,12 +184,12 @@ namespace Torlafen.Installer.Application.ViewModel
                         Trace.Warning(ExceptionMessage.Handled(ex, "Failed to disable advanced printing features."));
                     }
 
-                    Trace.Info($"Printer installed complete.");
+                    Trace.Info("Printer installed complete.");
                     Page = NetworkInstallerPages.InstalledSuccessfully;
                 }
                 else
                 {
-                    Trace.Error($"No Print Queue was associated with the installing printer.");
+                    Trace.Error("No Print Queue was associated with the installing printer.");
                     Page = NetworkInstallerPages.InstallFailed;
                 }
             }
@@ -211,7 +211,7 @@ namespace Torlafen.Installer.Application.ViewModel
                     // entry.
                     if (Installer.HasErrors)
                     {
-                        Trace.Warning($"Installer had errors. Cancelling install finish.");
+                        Trace.Warning("Installer had errors. Cancelling install finish.");
                         return;
                     }
 

@@ -96,11 +96,11 @@ namespace Torlafen.Installer.Application.ViewModel
                     }));
                 }
                 await Task.WhenAll(tasks);
-                Trace.Info($"Finished ping sweep.");
+                Trace.Info("Finished ping sweep.");
             }
             catch (Exception ex)
             {
-                Trace.Warning(ExceptionMessage.Handled(ex, $"Unexpected exception while sweeping network range."));
+                Trace.Warning(ExceptionMessage.Handled(ex, "Unexpected exception while sweeping network range."));
             }
         }
 

@@ -97,7 +97,7 @@ namespace Torlafen.Installer.Application.ViewModel
             {
                 // Logs the printer's state, error list and error bytes to help diagnose the failed
                 // read, then reports no serial.
-                trace.Error($"Could not get device serial number." +
+                trace.Error("Could not get device serial number." +
                     $" [Printer: {firstPrinter}]" +
                     $" [Status: {firstPrinter.CurrentState}]" +
                     $" [ErrorList: { TorlafenRegisterViewModel.CommaSeparatedEnumeration(firstPrinter.ErrorList)}]" +

@@ -46,7 +46,7 @@ namespace Torlafen.Installer.Application.ViewModel
       // Polls once a second. It is stopped while a printer is being set up and started again when
       // that setup returns to the device list.
       RefreshPolling =
-        new PollingTimer($"Static Over USB Enum", RefreshPrinters, (int) TimeSpan.FromSeconds(1).TotalMilliseconds);
+        new PollingTimer("Static Over USB Enum", RefreshPrinters, (int) TimeSpan.FromSeconds(1).TotalMilliseconds);
 
       NetworkDiscoveryEnumCommand = new RelayCommand(
         obj =>

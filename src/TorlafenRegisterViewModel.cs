@@ -154,7 +154,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
         private void SkipRegistration(object obj)
         {
-            Trace.Info($"Skipping Registration but Serial number is still polling, cancel polling now.");
+            Trace.Info("Skipping Registration but Serial number is still polling, cancel polling now.");
             // Serial polling in the form is cancelled before leaving the page.
             TorlafenRegistrationBuilder.CancelSerialNumberPollingCommand.Execute(null);
             PageNavigator.NextPage(false);
@@ -167,7 +167,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 return false;
             }
 
-            Trace.Info($"Start building Zoho Registration.");
+            Trace.Info("Start building Zoho Registration.");
             var app = TorlafenZohoApplications.ProductRegistrations;
             var form = app.RegistrationDetailsForm;
             var families = await GetProductFamilies();
@@ -184,7 +184,7 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             if (TorlafenRegistrationBuilder == null)
             {
-                Trace.Info($"No registration builder found.");
+                Trace.Info("No registration builder found.");
                 return false;
             }
 
@@ -197,7 +197,7 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             else
             {
-                Trace.Info($"Registration submitted successfully. Continuing to final page.");
+                Trace.Info("Registration submitted successfully. Continuing to final page.");
                 PageNavigator.NextPage(false);
             }
 

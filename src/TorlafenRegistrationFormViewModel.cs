@@ -259,7 +259,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
                     // An empty StatusList makes Aggregate throw inside GetEnumerableString. The
                     // catch below then logs it as an error and returns false.
-                    this.Trace.Warning($"Failed to register printer." +
+                    this.Trace.Warning("Failed to register printer." +
                         $"Error Message: {GetEnumerableString(result.StatusList)}");
 
                     return false;
