@@ -80,7 +80,7 @@ namespace Torlafen.Installer.Application.ViewModel
             BytesTransferredByEntry[progress.EntryFileName] = progress.EntryBytesTransferred;
             OnPropertyChanged(nameof(BytesTransferred));
             // Entries at 30 and 60 bytes of a 360 byte package give 90 / 360 = 0.25.
-            SetProgressPercentage((double)BytesTransferred / (double)TotalBytesToTransfer, PercentAnimation.StaticRate);
+            SetProgressPercentage((double)BytesTransferred / TotalBytesToTransfer, PercentAnimation.StaticRate);
         }
     }
 }

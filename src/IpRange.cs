@@ -226,7 +226,7 @@ namespace Torlafen.Installer.Application.ViewModel
 		{
 			// Product of the per-byte counts. Long because four bytes of 256 values give
 			// 4,294,967,296, which is beyond an int.
-			return (long)Range1.ByteCount() * (long)Range2.ByteCount() * (long)Range3.ByteCount() * Range4.ByteCount();
+			return (long)Range1.ByteCount() * Range2.ByteCount() * Range3.ByteCount() * Range4.ByteCount();
 		}
 
 		/// <summary>

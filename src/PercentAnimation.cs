@@ -159,7 +159,7 @@ namespace Torlafen.Installer.Application.ViewModel
                 // 0.01 / 20 = 0.0005 per millisecond, the rate that one minimal step per 20 ms
                 // tick represents.
                 double minimumStepsPerMillisecond = MinimumStepSize / MinimumTickLengthMilliseconds;
-                int timeUntilDue = default;
+                int timeUntilDue;
 
                 if (rate == minimumStepsPerMillisecond)
                 {

@@ -55,7 +55,7 @@ namespace Torlafen.Installer.Application.ViewModel
             // ArgumentException before the command is created.
             if (modelCount > 1)
             {
-                this.SelectedPrinter = default(PrinterModel?);
+                this.SelectedPrinter = null;
             }
             else if (modelCount == 1)
             {

@@ -471,7 +471,7 @@ namespace Torlafen.Installer.Application.ViewModel
     {
       // Every ASCII character takes one UTF-8 byte, so the byte count matches the length only when
       // the text is pure ASCII. For example, "é" is 2 bytes for 1 character.
-      return !(System.Text.Encoding.UTF8.GetByteCount(str) == str.Length);
+      return System.Text.Encoding.UTF8.GetByteCount(str) != str.Length;
     }
   }
 }

@@ -248,7 +248,7 @@ namespace Torlafen.Installer.Application.ViewModel
                     // further property of such a type added to this class joins the check
                     // automatically.
                     var properties = this.GetType().GetProperties().Where(
-                        p => ((System.Type)p.PropertyType).IsSubclassOf(typeof(ZohoFormElement)) || ((System.Type)p.PropertyType).IsEquivalentTo(typeof(ZohoFormElement)));
+                        p => p.PropertyType.IsSubclassOf(typeof(ZohoFormElement)) || p.PropertyType.IsEquivalentTo(typeof(ZohoFormElement)));
 
                     // CheckErrors updates HasErrors and ErrorValue on each element. Its return
                     // value is not needed because the submission has already failed.
