@@ -132,7 +132,7 @@ namespace Torlafen.Installer.Application.ViewModel
         /// <summary>
         /// Gets a flag indicating whether the current sequence is the driver installation.
         /// </summary>
-        private bool CurrentSequence { get; set; }
+        private bool IsDriverSequence { get; set; }
 
         /// <summary>
         /// Gets the page navigation object.
@@ -319,9 +319,8 @@ namespace Torlafen.Installer.Application.ViewModel
         /// </summary>
         private bool HasSequenceFailed()
         {
-            // True means the driver sequence ran last. DriverInstaller is null when no driver was
-            // selected, and then counts as verified.
-            if (this.CurrentSequence)
+            // DriverInstaller is null when no driver was selected, and then counts as verified.
+            if (this.IsDriverSequence)
             {
                return !this.DriverInstallSuccess;
             }
@@ -340,7 +339,7 @@ namespace Torlafen.Installer.Application.ViewModel
         private async Task<bool> RetryAsync()
         {
             // A retry repeats whichever sequence ran last, as recorded by SetSequence.
-            return this.CurrentSequence ? await InstallDriver() : await InstallSoftware();
+            return this.IsDriverSequence ? await InstallDriver() : await InstallSoftware();
         }
 
         /// <summary>
@@ -350,7 +349,7 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             // Marks only the active group as running, so the view can tell the driver and software
             // groups apart.
-            CurrentSequence = isDriver;
+            IsDriverSequence = isDriver;
             if (DriverInstaller != null)
             {
                 DriverInstaller.IsRunningInSequence = isDriver;

@@ -131,7 +131,7 @@ namespace Torlafen.Installer.Application.ViewModel
         }
 
         private bool IsSettingDescription { get; set; } = false;
-        private async Task<bool> SetDescriptionAsync(object a)
+        private async Task<bool> SetDescriptionAsync(object obj)
         {
             // Guards against re-entry in addition to the command's CanExecute.
             if (IsSettingDescription)

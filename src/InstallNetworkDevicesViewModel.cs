@@ -287,14 +287,14 @@ namespace Torlafen.Installer.Application.ViewModel
 				);
 
 				// parse the range string into a range
-				IpRange rangeFromSubnetMask = IpRange.Parse(IpRangeString);
+				IpRange range = IpRange.Parse(IpRangeString);
 				// Long because a full range can hold 256^4 addresses, more than an int can count.
 				// If the range string has fewer than four dot-separated parts, Parse throws and
 				// the scan ends.
-				ScanningTotalIps = rangeFromSubnetMask.RangeCount();
+				ScanningTotalIps = range.RangeCount();
 
 				// sweep the range, reporting progress as each address returns
-				await NetworkUtils.PingSweep(returnProgress, rangeFromSubnetMask, ScanCancelTokenSource.Token, Trace);
+				await NetworkUtils.PingSweep(returnProgress, range, ScanCancelTokenSource.Token, Trace);
 
 				// Only this refresh, started after the sweep, is awaited before the list is built.
 				Trace.Info("Refreshing printers for second time in network scan.");

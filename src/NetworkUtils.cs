@@ -49,14 +49,14 @@ namespace Torlafen.Installer.Application.ViewModel
         /// Reports one progress entry per address, online or not. Exceptions are logged and not
         /// rethrown, so callers only see completion.
         /// </summary>
-        internal static async Task PingSweep(IProgress<PingSweepProgressArgs> progress, IpRange range, CancellationToken token, ITrace Trace)
+        internal static async Task PingSweep(IProgress<PingSweepProgressArgs> progress, IpRange range, CancellationToken token, ITrace trace)
         {
             ThreadPool.GetAvailableThreads(out int workers, out int completionPortThreads);
             // Half of the scarcer thread-pool count. For example, 32767 workers and 1000
             // completion-port threads give 500 pings in flight.
             int maxConcurrent = Math.Min(workers, completionPortThreads) / 2;
             int currentRunning = 0;
-            Trace.Info($"Starting ping sweep. [Max Concurrent: {maxConcurrent}] [WorkerAvailable: {workers}] [CompletionPort: {completionPortThreads}]");
+            trace.Info($"Starting ping sweep. [Max Concurrent: {maxConcurrent}] [WorkerAvailable: {workers}] [CompletionPort: {completionPortThreads}]");
             try
             {
                 var tasks = new System.Collections.Generic.List<Task>();
@@ -80,12 +80,12 @@ namespace Torlafen.Installer.Application.ViewModel
                         try
                         {
                             PingReply pingResult = await ping.SendPingAsync(address, 1000);
-                            Trace.Verbose($"Ping result. [IP: {address}] [Status: {pingResult.Status}]");
+                            trace.Verbose($"Ping result. [IP: {address}] [Status: {pingResult.Status}]");
                             success = pingResult.Status == IPStatus.Success;
                         }
                         catch (Exception ex)
                         {
-                            Trace.Verbose($"Unexpected exception in ping. [Message: {ex.Message}] [Type: {ex.GetType()}] [IP: {address}]");
+                            trace.Verbose($"Unexpected exception in ping. [Message: {ex.Message}] [Type: {ex.GetType()}] [IP: {address}]");
                             success = false;
                         }
                         finally
@@ -96,11 +96,11 @@ namespace Torlafen.Installer.Application.ViewModel
                     }));
                 }
                 await Task.WhenAll(tasks);
-                Trace.Info("Finished ping sweep.");
+                trace.Info("Finished ping sweep.");
             }
             catch (Exception ex)
             {
-                Trace.Warning(ExceptionMessage.Handled(ex, "Unexpected exception while sweeping network range."));
+                trace.Warning(ExceptionMessage.Handled(ex, "Unexpected exception while sweeping network range."));
             }
         }
 

@@ -27,12 +27,12 @@ namespace Torlafen.Installer.Application.ViewModel
         public PrinterInstallationInfo(
             PrinterModel model,
             SoftwareCatalog softwareCatalog,
-            PrinterCatalog printer,
+            PrinterCatalog printerCatalog,
             ITrace trace)
         {
             this.Model = model;
             this.SoftwareCatalog = softwareCatalog;
-            this.PrinterCatalog = printer;
+            this.PrinterCatalog = printerCatalog;
             this.SoftwareList = new List<SoftwareInformation>();
             this.Trace = trace;
             // Must come before the collection build, which reads DriverComponent.Registration.

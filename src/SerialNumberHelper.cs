@@ -81,15 +81,15 @@ namespace Torlafen.Installer.Application.ViewModel
                 trace.Verbose($"Refreshing serial number from printer. [Printer: {firstPrinter}]");
                 // Only PrinterException is caught below; any other exception from this call
                 // reaches the caller.
-                var device = await firstPrinter.DeviceInfo.GetDeviceSerialNumber(true);
-                if (IsValidSerial(device))
+                var serialNumber = await firstPrinter.DeviceInfo.GetDeviceSerialNumber(true);
+                if (IsValidSerial(serialNumber))
                 {
-                    trace.Info($"Received valid serial number. [Printer: {firstPrinter}] [SerialNumber: {device}]");
-                    return device;
+                    trace.Info($"Received valid serial number. [Printer: {firstPrinter}] [SerialNumber: {serialNumber}]");
+                    return serialNumber;
                 }
                 else
                 {
-                    trace.Info($"Received invalid serial number. [Printer: {firstPrinter}] [SerialNumber: {device}]");
+                    trace.Info($"Received invalid serial number. [Printer: {firstPrinter}] [SerialNumber: {serialNumber}]");
                     return null;
                 }
             }
@@ -159,15 +159,15 @@ namespace Torlafen.Installer.Application.ViewModel
                     {
                         // The token is passed neither to the refresh nor to this query, so
                         // cancellation takes effect only at the next delay or loop check.
-                        var device = await nextPrinter.DeviceInfo.GetDeviceSerialNumber(true);
-                        if (SerialNumberHelper.IsValidSerial(device))
+                        var serialNumber = await nextPrinter.DeviceInfo.GetDeviceSerialNumber(true);
+                        if (SerialNumberHelper.IsValidSerial(serialNumber))
                         {
-                            trace.Info($"Valid serial number found. [Printer: {nextPrinter}] [SerialNumber: {device}]");
-                            return device;
+                            trace.Info($"Valid serial number found. [Printer: {nextPrinter}] [SerialNumber: {serialNumber}]");
+                            return serialNumber;
                         }
                         else
                         {
-                            trace.Info($"Invalid serial number found. [Printer: {nextPrinter}] [SerialNumber: {device}]");
+                            trace.Info($"Invalid serial number found. [Printer: {nextPrinter}] [SerialNumber: {serialNumber}]");
                             // An invalid answer stops polling instead of retrying, and null tells
                             // the caller that a printer did answer.
                             return null;

@@ -116,8 +116,8 @@ namespace Torlafen.Installer.Application.ViewModel
             // default handler. It can return null when no new process is started, for example when
             // a browser that is already running takes the request, so null is only logged as a
             // warning.
-            var driverProcess = System.Diagnostics.Process.Start(downloadsWeb);
-            if (driverProcess is null)
+            var browserProcess = System.Diagnostics.Process.Start(downloadsWeb);
+            if (browserProcess is null)
             {
                 this.Trace.Warning($"Failed to open instructions web resource. [Uri: {downloadsWeb}]");
             }

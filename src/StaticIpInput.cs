@@ -29,7 +29,7 @@ namespace Torlafen.Installer.Application.ViewModel
             get => _gatewayIp;
             set
             {
-                GatewayIp = ValidatAndCoerceeIpString(nameof(GatewayIpSetting), value);
+                GatewayIp = ValidateAndCoerceIpString(nameof(GatewayIpSetting), value);
                 // When parsing fails, the raw input is kept so the user still sees what was typed.
                 _gatewayIp = GatewayIp?.ToString() ?? value;
                 OnPropertyChanged(nameof(GatewayIpSetting));
@@ -42,7 +42,7 @@ namespace Torlafen.Installer.Application.ViewModel
             get => _userIp;
             set
             {
-                IpAddress = ValidatAndCoerceeIpString(nameof(IpAddressSetting), value);
+                IpAddress = ValidateAndCoerceIpString(nameof(IpAddressSetting), value);
                 _userIp = IpAddress?.ToString() ?? value;
                 OnPropertyChanged(nameof(IpAddressSetting));
             }
@@ -52,7 +52,7 @@ namespace Torlafen.Installer.Application.ViewModel
             get => _subnetMask;
             set
             {
-                SubnetMask = ValidatAndCoerceeIpString(nameof(SubnetMaskSetting), value);
+                SubnetMask = ValidateAndCoerceIpString(nameof(SubnetMaskSetting), value);
                 _subnetMask = SubnetMask?.ToString() ?? value;
                 OnPropertyChanged(nameof(SubnetMaskSetting));
             }
@@ -83,7 +83,7 @@ namespace Torlafen.Installer.Application.ViewModel
         /// </summary>
         /// <param name="name">Name of the property for which the IpAddress is set</param>
         /// <param name="ipAddress">the string user input</param>
-        private IPAddress ValidatAndCoerceeIpString(string name, string ipAddress)
+        private IPAddress ValidateAndCoerceIpString(string name, string ipAddress)
         {
             // Errors for this property are cleared first, so errors from the previous value never
             // linger.

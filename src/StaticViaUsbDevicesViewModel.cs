@@ -143,8 +143,7 @@ namespace Torlafen.Installer.Application.ViewModel
 
     private async System.Threading.Tasks.Task AddOnlinePrinter(ITorlafenPrinter printer)
     {
-      DisplayPrinterStaticViaUsbViewModel a = await DisplayPrinterStaticViaUsbViewModel.FromPrinterAsync(printer, Trace);
-      DisplayPrinterStaticViaUsbViewModel display = a;
+      DisplayPrinterStaticViaUsbViewModel display = await DisplayPrinterStaticViaUsbViewModel.FromPrinterAsync(printer, Trace);
       
       // The collection is bound to the UI, so it is changed through the dispatcher. InstallStatus
       // may be raised before the add has actually happened. Two events that both awaited the read
@@ -169,12 +168,12 @@ namespace Torlafen.Installer.Application.ViewModel
         // Membership in InstalledPrinters decides the action. An online printer not yet listed is
         // added, and a listed printer that went offline is removed. A status change that arrives
         // twice does nothing the second time.
-        var autoRemove = InstalledPrinters.Any(p => p.Printer == printer);
+        var isListed = InstalledPrinters.Any(p => p.Printer == printer);
 
-        if (!autoRemove && printer.Connection.IsOnline)
+        if (!isListed && printer.Connection.IsOnline)
           await AddOnlinePrinter(printer);
 
-        if (autoRemove && !printer.Connection.IsOnline)
+        if (isListed && !printer.Connection.IsOnline)
           RemoveOfflinePrinter(printer);
       }
       catch (Exception exc)
