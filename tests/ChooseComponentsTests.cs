@@ -5,7 +5,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using System.Threading.Tasks;
     using Xunit;
 
-    /// <summary>Job 5: the driver and the model's titles, grouped by the installed versions.</summary>
+    /// <summary>The driver and the model's titles, grouped by the installed versions.</summary>
     public class ChooseComponentsTests : WizardTest
     {
         [Fact]

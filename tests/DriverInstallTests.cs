@@ -7,7 +7,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Torlafen.Common.UI.WPF.Command.Generic;
     using Xunit;
 
-    /// <summary>Job 7: the driver page downloads, extracts and installs the model's driver package.</summary>
+    /// <summary>The driver page downloads, extracts and installs the model's driver package.</summary>
     public class DriverInstallTests : WizardTest
     {
         private const PrinterModel Model = PrinterModel.LX_Printer;

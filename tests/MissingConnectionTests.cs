@@ -7,7 +7,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Torlafen.WEB;
     using Xunit;
 
-    /// <summary>Job 4 (and job 3's way there): the store has no manifest, so Setup leads to MissingConnection.</summary>
+    /// <summary>The store has no manifest, so Setup leads to MissingConnection.</summary>
     public class MissingConnectionTests : WizardTest
     {
         private async Task<(ApplicationFlowViewModel Flow, MissingConnectionViewModel Page)> OpenMissingConnection()

@@ -9,7 +9,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     {
         private const string QueueName = DriverName + " (lx-6789)";
 
-        /// <summary>Job 11: the host name resolves to the device, the queue goes on its ".local" port; nothing staged fails.</summary>
+        /// <summary>The host name resolves to the device, the queue goes on its ".local" port; nothing staged fails.</summary>
         [Theory]
         [InlineData(true, NetworkInstallerPages.InstalledSuccessfully)]
         [InlineData(false, NetworkInstallerPages.InstallFailed)]
@@ -39,7 +39,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             }
         }
 
-        /// <summary>Job 12: a static printer is switched to DHCP, keeps its address and is installed there.</summary>
+        /// <summary>A static printer is switched to DHCP, keeps its address and is installed there.</summary>
         [Fact]
         public async Task DynamicInstallSwitchesToDhcpThenInstallsByAddress()
         {
@@ -62,7 +62,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_Printer", QueueName)["PortName"]);
         }
 
-        /// <summary>Job 13: a taken address is refused; the printer's own address is set static, checked and installed.</summary>
+        /// <summary>A taken address is refused; the printer's own address is set static, checked and installed.</summary>
         [Fact]
         public async Task StaticInstallRefusesATakenAddressAndInstallsAtTheSetOne()
         {
@@ -93,7 +93,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal("127.0.0.20", (string)Spooler("Win32_Printer", QueueName)["PortName"]);
         }
 
-        /// <summary>Job 14: the description is written and read back; bad input is flagged; a busy printer is shown unavailable.</summary>
+        /// <summary>The description is written and read back; bad input is flagged; a busy printer is shown unavailable.</summary>
         [Fact]
         public async Task DescriptionIsWrittenAndBadInputFlagged()
         {

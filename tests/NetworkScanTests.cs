@@ -7,7 +7,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
     public class NetworkScanTests : PrintTest
     {
-        /// <summary>Job 10: the sweep of lan.json's range lists the model's online network printers; a malformed range ends a rescan.</summary>
+        /// <summary>The sweep of lan.json's range lists the model's online network printers; a malformed range ends a rescan.</summary>
         [Fact]
         public async Task ScanListsTheNetworkPrintersAndAMalformedRangeEndsTheRescan()
         {

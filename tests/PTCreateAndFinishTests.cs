@@ -6,7 +6,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using System.Threading.Tasks;
     using Xunit;
 
-    /// <summary>Jobs 6 and 21: the PTCreate edition page and the Finish page, reached through the wizard.</summary>
+    /// <summary>The PTCreate edition page and the Finish page, reached through the wizard.</summary>
     public class PTCreateAndFinishTests : WizardTest
     {
         /// <summary>A program that leaves "&lt;itself&gt;.ran" beside itself when it runs.</summary>

@@ -10,7 +10,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Xunit;
 
     /// <summary>
-    /// Base of the printer tests (jobs 9 to 15): a small simulated LAN, the LX_Printer model's
+    /// Base of the printer tests: a small simulated LAN, the LX_Printer model's
     /// manifest and driver store, the wizard's flow and its network page.
     /// </summary>
     public abstract class PrintTest : StubsHomeTest

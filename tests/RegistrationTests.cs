@@ -11,7 +11,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 17 and 18: the serial-number register pages as the wizard opens them, and the
+    /// The serial-number register pages as the wizard opens them, and the
     /// registration form. The test is the pages' navigator and window service; every test ends
     /// with no serial poll running.
     /// </summary>
@@ -20,7 +20,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
         private readonly Queue<Func<SerialNumberEntryViewModel, bool?>> _dialogs = new Queue<Func<SerialNumberEntryViewModel, bool?>>();
         private int _nextPages;
 
-        /// <summary>Job 17: leaving stops the poll, coming back restarts it; an invalid serial ends it with none, a valid one is taken.</summary>
+        /// <summary>Leaving stops the poll, coming back restarts it; an invalid serial ends it with none, a valid one is taken.</summary>
         [Theory]
         [InlineData(Vendor.Torlafen)]
         [InlineData(Vendor.Syranex)]
@@ -51,7 +51,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.True(page.CopySerialNumberCommand.CanExecute(null));
         }
 
-        /// <summary>Job 17: manual entry stops the poll; a busy printer gives no serial and a cancelled dialog resumes the poll; refreshed and then typed is taken.</summary>
+        /// <summary>Manual entry stops the poll; a busy printer gives no serial and a cancelled dialog resumes the poll; refreshed and then typed is taken.</summary>
         [Theory]
         [InlineData(Vendor.Torlafen)]
         [InlineData(Vendor.Syranex)]
@@ -82,7 +82,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.False(polling());
         }
 
-        /// <summary>Job 18: form from the store's definitions, family from the model, serial polled in; refused, then accepted.</summary>
+        /// <summary>Form from the store's definitions, family from the model, serial polled in; refused, then accepted.</summary>
         [Fact]
         public async Task RegistrationFormGoesOnOnceTheRequiredFieldsAreFilled()
         {
@@ -116,7 +116,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
             Assert.Equal("Label printers", (string)record["fields"]["ProductFamily"]);
         }
 
-        /// <summary>Job 18: without definitions in the store the form is not built and may be tried again; Skip stops the poll and goes on.</summary>
+        /// <summary>Without definitions in the store the form is not built and may be tried again; Skip stops the poll and goes on.</summary>
         [Fact]
         public async Task SkipStopsTheSerialPollAndGoesOn()
         {

@@ -7,7 +7,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Torlafen.WEB;
     using Xunit;
 
-    /// <summary>Jobs 2, 8 and 22: picking the model, picking the connection type, and the page order.</summary>
+    /// <summary>Picking the model, picking the connection type, and the page order.</summary>
     public class SelectAndRoutesTests : WizardTest
     {
         /// <summary>Starts the wizard on one model (driver and titles in the manifest) and opens Choose directly.</summary>

@@ -8,7 +8,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Torlafen.WEB;
     using Xunit;
 
-    /// <summary>Job 16: the software page installs each chosen title from its package in the store.</summary>
+    /// <summary>The software page installs each chosen title from its package in the store.</summary>
     public class SoftwareInstallTests : WizardTest
     {
         private const string Program = "#!/bin/sh\nexit 0\n";

@@ -6,7 +6,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
     using Torlafen.Installer.Manifest;
     using Xunit;
 
-    /// <summary>Jobs 1 and 3: starting the wizard and the printer setup page.</summary>
+    /// <summary>Starting the wizard and the printer setup page.</summary>
     public class StartAndSetupTests : WizardTest
     {
         [Fact]

@@ -8,7 +8,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
     public class StaticIpOverUsbTests : PrintTest
     {
-        /// <summary>Job 15: the online USB printer is listed, set static over USB, found on the network there and installed.</summary>
+        /// <summary>The online USB printer is listed, set static over USB, found on the network there and installed.</summary>
         [Fact]
         public async Task StaticAddressSetOverUsbThenInstalledOnTheNetwork()
         {

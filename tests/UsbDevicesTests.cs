@@ -5,7 +5,7 @@ namespace Torlafen.Installer.Application.ViewModel.Tests
 
     public class UsbDevicesTests : PrintTest
     {
-        /// <summary>Job 9: the model's USB printers polled, offline acknowledged, features off, back and Finish.</summary>
+        /// <summary>The model's USB printers polled, offline acknowledged, features off, back and Finish.</summary>
         [Fact]
         public async Task UsbPageFollowsThePrintersAndFinishesOnceOnlineOrAcknowledged()
         {
