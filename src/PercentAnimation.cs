@@ -68,8 +68,8 @@ namespace Torlafen.Installer.Application.ViewModel
         {
             lock (TimerLock)
             {
-                // A due time and period of -1 disable the timer without disposing it.
-                this.Timer.Change(-1, -1);
+                // An infinite due time and period disable the timer without disposing it.
+                this.Timer.Change(Timeout.Infinite, Timeout.Infinite);
                 this.IsAnimating = false;
             }
         }
@@ -188,13 +188,13 @@ namespace Torlafen.Installer.Application.ViewModel
 
                 if (start)
                 {
-                    // The first tick fires immediately and later ticks wait timeUntilDue. A period
-                    // of -1 makes each shot one-off.
-                    this.Timer.Change(0, -1);
+                    // The first tick fires immediately and later ticks wait timeUntilDue. An infinite
+                    // period makes each shot one-off.
+                    this.Timer.Change(0, Timeout.Infinite);
                 }
                 else
                 {
-                    this.Timer.Change(timeUntilDue, -1);
+                    this.Timer.Change(timeUntilDue, Timeout.Infinite);
                 }
             }
         }

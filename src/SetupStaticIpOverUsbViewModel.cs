@@ -322,7 +322,7 @@ namespace Torlafen.Installer.Application.ViewModel
       if (ip == null)
         return null;
 
-      if (ip.Equals(IPAddress.Parse("255.255.255.255")))
+      if (ip.Equals(IPAddress.Broadcast))
         return null;
 
       return ip;
