@@ -107,14 +107,8 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             finally
             {
-                // Re-arms only while polling. This runs even when the action throws.
-                lock (TimerLock)
-                {
-                    if (IsPolling)
-                    {
-                        BackingTimer?.Change(Interval, Timeout.Infinite);
-                    }
-                }
+                // This runs even when the action throws.
+                RearmWhilePolling();
             }
         }
 
@@ -132,12 +126,21 @@ namespace Torlafen.Installer.Application.ViewModel
             }
             finally
             {
-                lock (TimerLock)
+                RearmWhilePolling();
+            }
+        }
+
+
+        /// <summary>
+        /// Re-arms the one-shot timer only while polling, under the lock that Stop and Dispose take.
+        /// </summary>
+        private void RearmWhilePolling()
+        {
+            lock (TimerLock)
+            {
+                if (IsPolling)
                 {
-                    if (IsPolling)
-                    {
-                        BackingTimer?.Change(Interval, Timeout.Infinite);
-                    }
+                    BackingTimer?.Change(Interval, Timeout.Infinite);
                 }
             }
         }
